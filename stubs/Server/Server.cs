@@ -46,7 +46,6 @@ namespace Stubs
             names.AddDnsName("localhost");
             X509Certificate2 serverCert = Issue("CN=localhost", names.Build());
             File.WriteAllBytes(P12Path, Issue("CN=Proofs client", null).Export(X509ContentType.Pkcs12, Password));
-            Trust(true);
 
             WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
@@ -63,6 +62,7 @@ namespace Stubs
             app = builder.Build();
             app.Run(Answer);
             app.StartAsync().Wait();
+            Trust(true);
         }
 
         private X509Certificate2 Issue(string subject, X509Extension names)
