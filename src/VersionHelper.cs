@@ -18,10 +18,9 @@ namespace TalneTix.Android
             string serverVersion = VersionHelper.GetLastWebVersion(url);
             ISharedPreferences sp = PreferenceManager.GetDefaultSharedPreferences(context);
             string appVersion = sp.GetString("web_version", "");
-            // A failed lookup returns an empty string, so any stored version differs from it. That
-            // empty string is then stored and the cache is cleared. On first run the stored
-            // default is also empty, so a real server version always counts as a change.
-            if (appVersion != serverVersion)
+            // A failed lookup returns an empty string, which is no version: nothing changes. On
+            // first run the stored default is empty, so a real server version counts as a change.
+            if (serverVersion != "" && appVersion != serverVersion)
             {
                 ISharedPreferencesEditor editor = sp.Edit();
                 editor.PutString("web_version", serverVersion);
