@@ -33,7 +33,7 @@ namespace TalneTix.Android
             {
                 using (StreamReader sr = new StreamReader(response.GetResponseStream()))
                 {
-                    res = sr.ReadToEnd().ToString();
+                    res = sr.ReadToEnd();
                 }
                 // Inside the using block the response is never null here, and Dispose closes it
                 // again anyway.
@@ -59,12 +59,11 @@ namespace TalneTix.Android
             string respValue = "";
 
             var compositePath = string.Format("{0}", certificatePath);
-            string passWord = certPassword;
             //这一句必须这么做,不然Post请求的时候会返回 WebException:ssl/tls安全通道
             System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(CheckValidationResult);
             // The file must be a PKCS#12 (.p12) bundle that holds the private key, or the server
             // cannot authenticate the client.
-            X509Certificate cer = new X509Certificate2(compositePath, passWord, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
+            X509Certificate cer = new X509Certificate2(compositePath, certPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
             byte[] byteArray = Encoding.UTF8.GetBytes(jsondata);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(requestUrl);
             request.ClientCertificates.Add(cer);
@@ -150,7 +149,7 @@ namespace TalneTix.Android
             {
                 using (StreamReader srReader = new StreamReader(hwResponse.GetResponseStream()))
                 {
-                    res = srReader.ReadToEnd().ToString();
+                    res = srReader.ReadToEnd();
                 }
                 if (hwResponse != null)
                 {
@@ -178,7 +177,7 @@ namespace TalneTix.Android
             {
                 using (StreamReader srReader = new StreamReader(hwResponse.GetResponseStream()))
                 {
-                    res = srReader.ReadToEnd().ToString();
+                    res = srReader.ReadToEnd();
                 }
                 if (hwResponse != null)
                 {
